@@ -8,7 +8,7 @@ namespace Zalvinor.China.iCUBE.Upgrade
 {
     public class Common
     {
-        public static string CertifyServerInfo { get { return "203.0.113.10:8800"; } }
+        public static string CertifyServerInfo { get { return System.Environment.GetEnvironmentVariable("CERTIFY_SERVER_INFO") ?? "203.0.113.10:8800"; } }
 
         public static string GetUriCertify(string ControllerName, string[] Models, string[] Values)
         {
