@@ -26,12 +26,6 @@ namespace Zalvinor.China.iCUBE.Upgrade.Tests
             File.Copy(StandIn, Path.Combine(dir, "NeoiCube.exe"));
             prepare(dir);
 
-            string files = Directory.CreateTempSubdirectory().FullName;
-            string served = Path.Combine(files, "iCUBE/System/Zalvinor.China.iCUBE.exe");
-            Directory.CreateDirectory(Path.GetDirectoryName(served));
-            File.Copy(StandIn, served);
-            File.SetLastWriteTimeUtc(served, ServedTime);
-
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             IPEndPoint server = (IPEndPoint)listener.LocalEndpoint;
@@ -42,6 +36,12 @@ namespace Zalvinor.China.iCUBE.Upgrade.Tests
             {
                 if (serve)
                 {
+                    string files = Directory.CreateTempSubdirectory().FullName;
+                    string served = Path.Combine(files, "iCUBE/System/Zalvinor.China.iCUBE.exe");
+                    Directory.CreateDirectory(Path.GetDirectoryName(served));
+                    File.Copy(StandIn, served);
+                    File.SetLastWriteTimeUtc(served, ServedTime);
+
                     serverProcess = Process.Start("dotnet", new[] { Path.Combine(Root, "stubs/UpgradeServer/bin/Debug/net10.0/UpgradeServer.dll"),
                         files, "--urls", "http://" + server, "--Logging:LogLevel:Default=Warning" });
                     for (bool answers = false; !answers; )
