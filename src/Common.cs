@@ -77,6 +77,7 @@ namespace Zalvinor.China.iCUBE.Upgrade
 
             StreamReader sr = new StreamReader(stream);
             string contents = sr.ReadToEnd();
+            sr.Close();
 
             string strJson
                 = @"{

@@ -30,6 +30,7 @@ namespace Zalvinor.China.iCUBE.Upgrade
                 foreach (Process process in processes)
                 {
                     process.Kill();
+                    process.WaitForExit();
                 }
 
                 string fileName = "Zalvinor.China.iCUBE.exe";
@@ -48,8 +49,6 @@ namespace Zalvinor.China.iCUBE.Upgrade
 
                 if (serverFileDt != localFileDt)
                 {
-                    if (fi.Exists) fi.Delete();
-
                     var httpClient = new HttpClient();
                     httpClient.BaseAddress = new System.Uri("http://" + Common.CertifyServerInfo);
                     httpClient.DefaultRequestHeaders.Accept.Add(
@@ -63,6 +62,7 @@ namespace Zalvinor.China.iCUBE.Upgrade
                     if (response.IsSuccessStatusCode)
                     {
                         byte[] filedata = response.Content.ReadAsByteArrayAsync().Result;
+                        if (fi.Exists) fi.Delete();
 
                         FileStream fs = null;
                         try
@@ -79,6 +79,7 @@ namespace Zalvinor.China.iCUBE.Upgrade
                         catch
                         {
                             System.Diagnostics.Debug.WriteLine(@"┃Failed to save system program.");
+                            throw;
                         }
                         finally
                         {
