@@ -36,11 +36,11 @@ namespace Zalvinor.China.iCUBE.Upgrade
                 string fileName = "Zalvinor.China.iCUBE.exe";
                 string filePath = Application.StartupPath + @"\" + fileName;
 
-                string[] Models1 = new string[3] { "systemName", "upgradeModule", "customerName" };
-                string[] Values1 = new string[3] { "iCUBE", "System", "System" };
-                string Uri = Common.GetUriCertify("UpgradeList", Models1, Values1);
+                string[] listModels = new string[3] { "systemName", "upgradeModule", "customerName" };
+                string[] listValues = new string[3] { "iCUBE", "System", "System" };
+                string listUri = Common.GetUriCertify("UpgradeList", listModels, listValues);
 
-                Stream stream = Common.GetStream(Uri);
+                Stream stream = Common.GetStream(listUri);
                 DataTable dt = Common.MakeDataTable(stream);
                 DateTime serverFileDt = DateTime.Parse(dt.Rows[0]["FILE_LAST_WRITE_TIME"].ToString().Replace("Z",""));
 
@@ -54,9 +54,9 @@ namespace Zalvinor.China.iCUBE.Upgrade
                     httpClient.DefaultRequestHeaders.Accept.Add(
                                 new MediaTypeWithQualityHeaderValue("application/octet-stream"));
 
-                    string[] Models2 = new string[6] { "systemName", "folderName", "fileName", "customerName", "extensionName", "moduleName" };
-                    string[] Values2 = new string[6] { "iCUBE", "System", fileName, "System", "exe", "System" };
-                    string downloadUri = Common.GetUriCertify("UpgradeFileDownload", Models2, Values2);
+                    string[] downloadModels = new string[6] { "systemName", "folderName", "fileName", "customerName", "extensionName", "moduleName" };
+                    string[] downloadValues = new string[6] { "iCUBE", "System", fileName, "System", "exe", "System" };
+                    string downloadUri = Common.GetUriCertify("UpgradeFileDownload", downloadModels, downloadValues);
 
                     HttpResponseMessage response = httpClient.GetAsync(downloadUri).Result;
                     if (response.IsSuccessStatusCode)
