@@ -99,7 +99,7 @@ namespace Zalvinor.China.iCUBE.Upgrade
                     System.Threading.Thread.Sleep(1000);
                 }
 
-                System.Diagnostics.Process.Start(Application.StartupPath + @"\Zalvinor.China.iCUBE.exe");
+                System.Diagnostics.Process.Start(filePath);
                 System.Diagnostics.Debug.WriteLine(@"┗━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━┛");
             }
             catch
