@@ -68,11 +68,11 @@ namespace Zalvinor.China.iCUBE.Upgrade
         /// </summary>
         public static DataTable MakeDataTable(Stream stream)
         {
-            string directory = System.Windows.Forms.Application.StartupPath + @"\Files";
-            if (!Directory.Exists(directory)) Directory.CreateDirectory(directory);
+            string path = System.Windows.Forms.Application.StartupPath + @"\Files";
+            if (!Directory.Exists(path)) Directory.CreateDirectory(path);
 
-            directory += @"\DataTable.xml";
-            FileInfo fi = new FileInfo(directory);
+            path += @"\DataTable.xml";
+            FileInfo fi = new FileInfo(path);
             if (fi.Exists) fi.IsReadOnly = false;
 
             StreamReader sr = new StreamReader(stream);
@@ -90,13 +90,13 @@ namespace Zalvinor.China.iCUBE.Upgrade
             XmlDocument xmlDocument = JsonConvert.DeserializeXmlNode(strJson);
             string outerXml = xmlDocument.OuterXml;  
 
-            StreamWriter sw = new StreamWriter(directory);
+            StreamWriter sw = new StreamWriter(path);
             sw.Write(outerXml);
             sw.Flush();
             sw.Close();
 
             DataSet ds = new DataSet();
-            ds.ReadXml(directory, XmlReadMode.InferTypedSchema);
+            ds.ReadXml(path, XmlReadMode.InferTypedSchema);
             if (ds.Tables.Count == 0) return null;
             return ds.Tables[0];
         }
